@@ -16,13 +16,12 @@ namespace AppCrypt
             string name = "";
             string pass = "CHANGE_ME_PASSWORD";
 
-            solutionPath = "C:\\Users\\Valtadex\\Desktop\\IDE";
 
 
             // LastIndexOf keeps the leading backslash and spaces are dropped, so "C:\Work\My App"
             // gives name "\MyApp" and destPath "C:\Work\My App\GitHub\MyApp".
-            name          = solutionPath.Substring(solutionPath.LastIndexOf("\\")).Replace(" ", "");
-            destPath      = solutionPath + "\\GitHub" + name;
+            name          = solutionPath.Substring(solutionPath.LastIndexOf(Path.DirectorySeparatorChar)).Replace(" ", "");
+            destPath      = solutionPath + Path.DirectorySeparatorChar + "GitHub" + name;
 
             if (!Directory.Exists(destPath))
             {
@@ -42,7 +41,7 @@ namespace AppCrypt
                     {
 
                         var ext = Path.GetExtension(arrDirFil[i]);
-                        var dir = Path.GetDirectoryName(arrDirFil[i]) + "\\";
+                        var dir = Path.GetDirectoryName(arrDirFil[i]) + Path.DirectorySeparatorChar;
                         var fil = arrDirFil[i];
 
 
@@ -52,20 +51,20 @@ namespace AppCrypt
                         // excluded name anywhere in the path skips the file. The "\GitHub" entry
                         // keeps the mirror and Compare trees, which sit inside solutionPath, from
                         // being mirrored back into themselves.
-                        if (!dir.Contains("\\.vs") && !dir.Contains("\\.git") && !dir.Contains("\\.github") && !dir.Contains(@"\bin") && !dir.Contains(@"\obj") && !dir.Contains("\\Binaries") && !dir.Contains("\\Build") && !dir.Contains("\\Intermediate") && !dir.Contains("\\Saved") && !dir.Contains("\\GitHub") && !dir.Contains("\\Backups") && !dir.Contains("\\AppData") && !dir.Contains("\\NoCrypt") && !dir.Contains("\\WindowsNoEditor") && !dir.Contains("\\node_modules")
+                        if (!dir.Contains(Path.DirectorySeparatorChar + ".vs") && !dir.Contains(Path.DirectorySeparatorChar + ".git") && !dir.Contains(Path.DirectorySeparatorChar + ".github") && !dir.Contains(Path.DirectorySeparatorChar + "bin") && !dir.Contains(Path.DirectorySeparatorChar + "obj") && !dir.Contains(Path.DirectorySeparatorChar + "Binaries") && !dir.Contains(Path.DirectorySeparatorChar + "Build") && !dir.Contains(Path.DirectorySeparatorChar + "Intermediate") && !dir.Contains(Path.DirectorySeparatorChar + "Saved") && !dir.Contains(Path.DirectorySeparatorChar + "GitHub") && !dir.Contains(Path.DirectorySeparatorChar + "Backups") && !dir.Contains(Path.DirectorySeparatorChar + "AppData") && !dir.Contains(Path.DirectorySeparatorChar + "NoCrypt") && !dir.Contains(Path.DirectorySeparatorChar + "WindowsNoEditor") && !dir.Contains(Path.DirectorySeparatorChar + "node_modules")
                             && !ext.Contains(".sdf") && !ext.Contains(".crypt") && !fil.Contains("desktop.ini") && !fil.Contains("AppCrypt.exe") && !fil.Contains("SharpAESCrypt.dll") && !fil.Contains(".VC.db") && !fil.Contains(".VC.opendb") && !fil.Contains("AppCrypt.")
                         )
                         {
                             // destDir1 is under GitHub\Compare, because destFil1 is built from
                             // destDir2, and it keeps plain copies used only to detect changes.
                             // destDir1 is the same folder with a trailing backslash.
-                            string destDir1 = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, destPath) + "\\";
-                            string destDir2 = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, destPath.Replace("GitHub" + name, "GitHub\\Compare"));
+                            string destDir1 = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, destPath) + Path.DirectorySeparatorChar;
+                            string destDir2 = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, destPath.Replace("GitHub" + name, "GitHub" + Path.DirectorySeparatorChar + "Compare"));
 
-                            string destFil1 = destDir2 + "\\" + Path.GetFileName(arrDirFil[i]);
+                            string destFil1 = destDir2 + Path.DirectorySeparatorChar + Path.GetFileName(arrDirFil[i]);
                             // destFil2 is the published mirror path, made by swapping the Compare
                             // segment for the mirror folder name.
-                            string destFil2 = destFil1.Replace("\\Compare", "\\" + name);
+                            string destFil2 = destFil1.Replace(Path.DirectorySeparatorChar + "Compare", Path.DirectorySeparatorChar + name);
 
                             bool encrypt = true;
 
@@ -147,14 +146,14 @@ namespace AppCrypt
                     {
 
                         var ext = Path.GetExtension(arrDirFil[i]);
-                        var dir = Path.GetDirectoryName(arrDirFil[i]) + "\\";
+                        var dir = Path.GetDirectoryName(arrDirFil[i]) + Path.DirectorySeparatorChar;
                         var fil = arrDirFil[i];
 
 
-                        if (!ext.Contains(".gitattributes") && !ext.Contains(".gitignore") && !dir.Contains("\\.git") && !fil.Contains("README.md"))
+                        if (!ext.Contains(".gitattributes") && !ext.Contains(".gitignore") && !dir.Contains(Path.DirectorySeparatorChar + ".git") && !fil.Contains("README.md"))
                         {
-                            string orgDir = Path.GetDirectoryName(arrDirFil[i]).Replace(destPath, solutionPath) + "\\";
-                            string orgCpy = solutionPath + "\\GitHub\\Compare\\";
+                            string orgDir = Path.GetDirectoryName(arrDirFil[i]).Replace(destPath, solutionPath) + Path.DirectorySeparatorChar;
+                            string orgCpy = solutionPath + Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Compare" + Path.DirectorySeparatorChar;
 
                             // Stripping ".crypt" maps "a.cs.crypt" back to the original "a.cs"
                             // under solutionPath.
@@ -201,14 +200,14 @@ namespace AppCrypt
 
                         // The first "\GitHub" in the path becomes "\GitHub\Restored", so the
                         // restored tree mirrors the encrypted tree's layout.
-                        string restored = Path.GetDirectoryName(arrDirFil[i].Replace("\\GitHub", "\\GitHub\\Restored"));
+                        string restored = Path.GetDirectoryName(arrDirFil[i].Replace(Path.DirectorySeparatorChar + "GitHub", Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Restored"));
 
                         if (!Directory.Exists(restored))
                         {
                             Directory.CreateDirectory(restored);
                         }
 
-                        SharpAESCrypt.SharpAESCrypt.Decrypt(args[0], arrDirFil[i], arrDirFil[i].Replace(".crypt", "").Replace("\\GitHub", "\\GitHub\\Restored"), false, 1);
+                        SharpAESCrypt.SharpAESCrypt.Decrypt(args[0], arrDirFil[i], arrDirFil[i].Replace(".crypt", "").Replace(Path.DirectorySeparatorChar + "GitHub", Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Restored"), false, 1);
                     }
 
                 }

@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace AppCrypt.Tests
+{
+    // Each test starts the built program as a user does, in a fresh folder named "My App".
+    public class ProgramTests : IDisposable
+    {
+        const string Pass = "CHANGE_ME_PASSWORD";
+
+        readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        readonly string app;
+
+        public ProgramTests()
+        {
+            app = Path.Combine(root, "My App");
+            Directory.CreateDirectory(app);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        void Write(string file, string text)
+        {
+            string path = Path.Combine(app, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        string At(string file)
+        {
+            return Path.Combine(app, file);
+        }
+
+        (int code, string output) Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = app, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AppCrypt.dll"));
+            foreach (string arg in args)
+            {
+                start.ArgumentList.Add(arg);
+            }
+
+            using Process process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output + error.Result);
+        }
+
+        [Fact]
+        public void MirrorEncryptsAllButReadmeAndSkipsExcludedFolders()
+        {
+            Write("a.cs", "class A {}");
+            Write("sub/b.cs", "class B {}");
+            Write("README.md", "# My App");
+            Write("bin/x.dll", "binary");
+            Write(".git/config", "[core]");
+
+            Assert.Equal(0, Run().code);
+
+            foreach (string file in new[] { "a.cs", "sub/b.cs" })
+            {
+                Assert.NotEqual(File.ReadAllBytes(At(file)), File.ReadAllBytes(At("GitHub/MyApp/" + file + ".crypt")));
+                Assert.Equal(File.ReadAllText(At(file)), File.ReadAllText(At("GitHub/Compare/" + file)));
+            }
+            Assert.Equal("# My App", File.ReadAllText(At("GitHub/MyApp/README.md")));
+            Assert.Empty(Directory.GetFileSystemEntries(At("GitHub/MyApp"), "*x.dll*", SearchOption.AllDirectories));
+            Assert.Empty(Directory.GetFileSystemEntries(At("GitHub"), "*config*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void RestoreDecryptsWithThePasswordOnly()
+        {
+            Write("a.cs", "class A {}");
+            Write("sub/b.cs", "class B {}");
+            Assert.Equal(0, Run().code);
+
+            Assert.NotEqual(0, Run("wrong").code);
+            Assert.Empty(Directory.GetFiles(At("GitHub/Restored"), "*", SearchOption.AllDirectories));
+
+            Assert.Equal(0, Run(Pass).code);
+            Assert.Equal("class A {}", File.ReadAllText(At("GitHub/Restored/MyApp/a.cs")));
+            Assert.Equal("class B {}", File.ReadAllText(At("GitHub/Restored/MyApp/sub/b.cs")));
+        }
+    }
+}
