@@ -130,7 +130,7 @@ namespace AppCrypt
 
                                 if (!encrypt)
                                 {
-                                    File.Copy(fil, destFil2);
+                                    File.Copy(fil, destFil2, true);
                                 }
                             }
 
@@ -158,9 +158,7 @@ namespace AppCrypt
                             // Stripping ".crypt" maps "a.cs.crypt" back to the original "a.cs"
                             // under solutionPath.
                             string orgFil = orgDir + Path.GetFileName(arrDirFil[i]).Replace(".crypt", "");
-                            // This is built from the Compare root plus the bare file name, without
-                            // the subfolder.
-                            string cpyFil = orgCpy + Path.GetFileName(arrDirFil[i]);
+                            string cpyFil = orgCpy + Path.GetRelativePath(destPath, arrDirFil[i]);
 
                             if (File.Exists(fil) && !File.Exists(orgFil))
                             {

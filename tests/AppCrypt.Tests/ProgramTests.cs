@@ -87,5 +87,33 @@ namespace AppCrypt.Tests
             Assert.Equal("class A {}", File.ReadAllText(At("GitHub/Restored/MyApp/a.cs")));
             Assert.Equal("class B {}", File.ReadAllText(At("GitHub/Restored/MyApp/sub/b.cs")));
         }
+
+        [Fact]
+        public void RerunWritesChangedFilesAndDeletesRemovedOnes()
+        {
+            Write("a.cs", "class A {}");
+            Write("b.cs", "class B {}");
+            Write("sub/b.cs", "class SubB {}");
+            Write("README.md", "# My App");
+            Assert.Equal(0, Run().code);
+
+            Write("a.cs", "class A2 {}");
+            Write("README.md", "# My App 2");
+            File.Delete(At("sub/b.cs"));
+            var second = Run();
+
+            Assert.Equal(0, second.code);
+            Assert.Contains("a.cs.crypt", second.output);
+            Assert.Contains("MyApp" + Path.DirectorySeparatorChar + "README.md", second.output);
+            Assert.Contains("DEL " + At("GitHub/MyApp/sub/b.cs.crypt"), second.output);
+            Assert.Equal("# My App 2", File.ReadAllText(At("GitHub/MyApp/README.md")));
+            Assert.False(File.Exists(At("GitHub/Compare/sub/b.cs")));
+            Assert.True(File.Exists(At("GitHub/Compare/b.cs")));
+
+            var third = Run();
+            Assert.Equal(0, third.code);
+            Assert.DoesNotContain(" ++ ", third.output);
+            Assert.DoesNotContain("DEL", third.output);
+        }
     }
 }
