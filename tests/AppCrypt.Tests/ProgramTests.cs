@@ -26,7 +26,7 @@ namespace AppCrypt.Tests
 
         void Write(string file, string text)
         {
-            string path = Path.Combine(app, file);
+            string path = At(file);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
         }
