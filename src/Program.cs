@@ -14,7 +14,7 @@ namespace AppCrypt
             string solutionPath = Directory.GetCurrentDirectory();
             string destPath = "";
             string name = "";
-            string pass = "CHANGE_ME_PASSWORD";
+            string pass = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "AppCrypt.pass"))[0];
 
 
 
@@ -41,14 +41,14 @@ namespace AppCrypt
                     {
 
                         var ext = Path.GetExtension(arrDirFil[i]);
-                        var dir = Path.GetDirectoryName(arrDirFil[i]) + Path.DirectorySeparatorChar;
+                        var dir = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, "") + Path.DirectorySeparatorChar;
                         var fil = arrDirFil[i];
 
 
                         bool isNew = false;
 
-                        // Matches are plain substrings of the directory or file path, so an
-                        // excluded name anywhere in the path skips the file. The "\GitHub" entry
+                        // Matches are plain substrings of the directory below solutionPath or of the
+                        // file path, so an excluded name there skips the file. The "\GitHub" entry
                         // keeps the mirror and Compare trees, which sit inside solutionPath, from
                         // being mirrored back into themselves.
                         if (!dir.Contains(Path.DirectorySeparatorChar + ".vs") && !dir.Contains(Path.DirectorySeparatorChar + ".git") && !dir.Contains(Path.DirectorySeparatorChar + ".github") && !dir.Contains(Path.DirectorySeparatorChar + "bin") && !dir.Contains(Path.DirectorySeparatorChar + "obj") && !dir.Contains(Path.DirectorySeparatorChar + "Binaries") && !dir.Contains(Path.DirectorySeparatorChar + "Build") && !dir.Contains(Path.DirectorySeparatorChar + "Intermediate") && !dir.Contains(Path.DirectorySeparatorChar + "Saved") && !dir.Contains(Path.DirectorySeparatorChar + "GitHub") && !dir.Contains(Path.DirectorySeparatorChar + "Backups") && !dir.Contains(Path.DirectorySeparatorChar + "AppData") && !dir.Contains(Path.DirectorySeparatorChar + "NoCrypt") && !dir.Contains(Path.DirectorySeparatorChar + "WindowsNoEditor") && !dir.Contains(Path.DirectorySeparatorChar + "node_modules")
@@ -59,12 +59,12 @@ namespace AppCrypt
                             // destDir2, and it keeps plain copies used only to detect changes.
                             // destDir1 is the same folder with a trailing backslash.
                             string destDir1 = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, destPath) + Path.DirectorySeparatorChar;
-                            string destDir2 = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, destPath.Replace("GitHub" + name, "GitHub" + Path.DirectorySeparatorChar + "Compare"));
+                            string destDir2 = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, solutionPath + Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Compare");
 
                             string destFil1 = destDir2 + Path.DirectorySeparatorChar + Path.GetFileName(arrDirFil[i]);
                             // destFil2 is the published mirror path, made by swapping the Compare
                             // segment for the mirror folder name.
-                            string destFil2 = destFil1.Replace(Path.DirectorySeparatorChar + "Compare", Path.DirectorySeparatorChar + name);
+                            string destFil2 = destFil1.Replace("GitHub" + Path.DirectorySeparatorChar + "Compare" + Path.DirectorySeparatorChar, "GitHub" + name + Path.DirectorySeparatorChar);
 
                             bool encrypt = true;
 
@@ -196,16 +196,16 @@ namespace AppCrypt
                     {
                         Console.WriteLine("DECRYPT::: " + arrDirFil[i]);
 
-                        // The first "\GitHub" in the path becomes "\GitHub\Restored", so the
+                        // The "\GitHub" folder of solutionPath becomes "\GitHub\Restored", so the
                         // restored tree mirrors the encrypted tree's layout.
-                        string restored = Path.GetDirectoryName(arrDirFil[i].Replace(Path.DirectorySeparatorChar + "GitHub", Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Restored"));
+                        string restored = Path.GetDirectoryName(arrDirFil[i].Replace(solutionPath + Path.DirectorySeparatorChar + "GitHub", solutionPath + Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Restored"));
 
                         if (!Directory.Exists(restored))
                         {
                             Directory.CreateDirectory(restored);
                         }
 
-                        SharpAESCrypt.SharpAESCrypt.Decrypt(args[0], arrDirFil[i], arrDirFil[i].Replace(".crypt", "").Replace(Path.DirectorySeparatorChar + "GitHub", Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Restored"), false, 1);
+                        SharpAESCrypt.SharpAESCrypt.Decrypt(args[0], arrDirFil[i], arrDirFil[i].Replace(".crypt", "").Replace(solutionPath + Path.DirectorySeparatorChar + "GitHub", solutionPath + Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Restored"), false, 1);
                     }
 
                 }

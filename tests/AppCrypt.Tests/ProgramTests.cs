@@ -11,7 +11,7 @@ namespace AppCrypt.Tests
         const string Pass = "CHANGE_ME_PASSWORD";
 
         readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        readonly string app;
+        string app;
 
         public ProgramTests()
         {
@@ -56,14 +56,14 @@ namespace AppCrypt.Tests
         public void MirrorEncryptsAllButReadmeAndSkipsExcludedFolders()
         {
             Write("a.cs", "class A {}");
-            Write("sub/b.cs", "class B {}");
+            Write("Comparers/b.cs", "class B {}");
             Write("README.md", "# My App");
             Write("bin/x.dll", "binary");
             Write(".git/config", "[core]");
 
             Assert.Equal(0, Run().code);
 
-            foreach (string file in new[] { "a.cs", "sub/b.cs" })
+            foreach (string file in new[] { "a.cs", "Comparers/b.cs" })
             {
                 Assert.NotEqual(File.ReadAllBytes(At(file)), File.ReadAllBytes(At("GitHub/MyApp/" + file + ".crypt")));
                 Assert.Equal(File.ReadAllText(At(file)), File.ReadAllText(At("GitHub/Compare/" + file)));
@@ -78,14 +78,38 @@ namespace AppCrypt.Tests
         {
             Write("a.cs", "class A {}");
             Write("sub/b.cs", "class B {}");
-            Assert.Equal(0, Run().code);
+            string setting = Path.Combine(AppContext.BaseDirectory, "AppCrypt.pass");
+            string saved = File.ReadAllText(setting);
+            File.WriteAllText(setting, "my own password");
+            try
+            {
+                Assert.Equal(0, Run().code);
+            }
+            finally
+            {
+                File.WriteAllText(setting, saved);
+            }
 
-            Assert.NotEqual(0, Run("wrong").code);
+            Assert.NotEqual(0, Run(Pass).code);
             Assert.Empty(Directory.GetFiles(At("GitHub/Restored"), "*", SearchOption.AllDirectories));
+
+            Assert.Equal(0, Run("my own password").code);
+            Assert.Equal("class A {}", File.ReadAllText(At("GitHub/Restored/MyApp/a.cs")));
+            Assert.Equal("class B {}", File.ReadAllText(At("GitHub/Restored/MyApp/sub/b.cs")));
+        }
+
+        [Fact]
+        public void MirrorAndRestoreStayInsideASolutionInAFolderNamedGitHub()
+        {
+            app = Path.Combine(root, "GitHub", "MyApp");
+            Write("a.cs", "class A {}");
+
+            Assert.Equal(0, Run().code);
+            Assert.True(File.Exists(At("GitHub/MyApp/a.cs.crypt")));
+            Assert.Equal("class A {}", File.ReadAllText(At("GitHub/Compare/a.cs")));
 
             Assert.Equal(0, Run(Pass).code);
             Assert.Equal("class A {}", File.ReadAllText(At("GitHub/Restored/MyApp/a.cs")));
-            Assert.Equal("class B {}", File.ReadAllText(At("GitHub/Restored/MyApp/sub/b.cs")));
         }
 
         [Fact]
