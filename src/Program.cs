@@ -62,9 +62,9 @@ namespace AppCrypt
                             string destDir2 = Path.GetDirectoryName(arrDirFil[i]).Replace(solutionPath, solutionPath + Path.DirectorySeparatorChar + "GitHub" + Path.DirectorySeparatorChar + "Compare");
 
                             string destFil1 = destDir2 + Path.DirectorySeparatorChar + Path.GetFileName(arrDirFil[i]);
-                            // destFil2 is the published mirror path, made by swapping the Compare
-                            // segment for the mirror folder name.
-                            string destFil2 = destFil1.Replace("GitHub" + Path.DirectorySeparatorChar + "Compare" + Path.DirectorySeparatorChar, "GitHub" + name + Path.DirectorySeparatorChar);
+                            // destFil2 is the published mirror path, the same file name in the
+                            // mirror folder destDir1.
+                            string destFil2 = destDir1 + Path.GetFileName(arrDirFil[i]);
 
                             bool encrypt = true;
 

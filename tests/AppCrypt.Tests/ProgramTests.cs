@@ -101,7 +101,7 @@ namespace AppCrypt.Tests
         [Fact]
         public void MirrorAndRestoreStayInsideASolutionInAFolderNamedGitHub()
         {
-            app = Path.Combine(root, "GitHub", "MyApp");
+            app = Path.Combine(root, "GitHub", "Compare", "GitHub", "MyApp");
             Write("a.cs", "class A {}");
 
             Assert.Equal(0, Run().code);
